@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.IO;
 using System.Drawing;
+using HouseCommon;
 
 namespace HouseClient
 {
@@ -111,7 +112,7 @@ namespace HouseClient
                 formUrl = GetContextUrl(loginUrl, formUrl);
             }
 
-            this.PostHelper.PostForm(formUrl, loginUrl, curPage, null, ref html);
+            this.PostHelper.PostForm(formUrl, loginUrl, curPage, null, out html);
             if (!string.IsNullOrEmpty(html))
             {
                 if (html.Contains("成功")
@@ -187,7 +188,7 @@ namespace HouseClient
             }
             else//北京的发布URL可能自动跳转到http://beijing.liebiao.com/ 找到城市码
             {
-                CrawlHelper.TrySubString(PostHelper.Url, "http://", ".liebiao", ref cityID);
+                CrawlHelper.TrySubString(PostHelper.Url, "http://", ".liebiao", out cityID);
 
                 HtmlDocument doc = HtmlDocument.Create(html);
                 foreach (HtmlElement ele in doc.GetElementsByTagName("a"))
@@ -212,7 +213,7 @@ namespace HouseClient
             PostHelper.DownloadString(@"http://post.liebiao.com/?cid=0");
 
             //匹配楼盘网的地区码
-            if (CurrentHouseData.SubType == HouseDataSubType.BL)
+            if (CurrentHouseData.SubType == HouseDataSubType.Office)
             {
                 houseCode = BusHouseAreaCode;//写字楼
             }
@@ -446,7 +447,7 @@ namespace HouseClient
                         TextField field = TextField.Create(list[0]);
                         TextField textFiled = curPage.GetFieldByName(field.FieldName);
 
-                        curPage.SelectedRadioByValue(textFiled.Ele, CurrentHouseData.RentData.RentType == RentType.Entire ? @"1" : @"2");
+                        curPage.SelectedRadioByValue(textFiled.Ele, CurrentHouseData.RentData.RentType == RentType.WholeRent ? @"1" : @"2");
                         continue;
                     }
                     else if (ft.Contains(@"供求："))
@@ -463,7 +464,7 @@ namespace HouseClient
                         TextField field = TextField.Create(list[0]);
                         TextField typeField = curPage.GetFieldByName(field.FieldName);
 
-                        curPage.SelectRadioByNextText(typeField.Ele, CurrentHouseData.DataType == HouseDataType.Sale ? @"出售" : "出租", 0);
+                        curPage.SelectRadioByNextText(typeField.Ele, CurrentHouseData.DataType == HouseDataType.SecondHandHouse ? @"出售" : "出租", 0);
                     }
                     else if (ft.Contains(@"信息来源："))
                     {
@@ -556,7 +557,7 @@ namespace HouseClient
                         TextField field = TextField.Create(list[0]);
                         TextField priceField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(priceField.Ele, CurrentHouseData.Price.ToString());
-                        if (CurrentHouseData.SubType == HouseDataSubType.BL)
+                        if (CurrentHouseData.SubType == HouseDataSubType.Office)
                         {
                             list = doc.GetElementsByTagName("select");
                             field = TextField.Create(list[0]);//Select的第一个文本域
@@ -672,7 +673,7 @@ namespace HouseClient
 
                                         string rlID = null, name = null;
 
-                                        CrawlHelper.TrySubString(subStr, @"rl_rid:", @",", ref rlID);
+                                        CrawlHelper.TrySubString(subStr, @"rl_rid:", @",", out rlID);
                                         string andName = @"rl_name:";
                                         int andIndex = subStr.LastIndexOf(andName);
                                         if (andIndex > -1)
@@ -693,8 +694,8 @@ namespace HouseClient
                                     {
                                         string subStr = localAreaStr.Substring(findIndex);
                                         string rlID = null, name = null;
-                                        CrawlHelper.TrySubString(subStr, @"rl_rid:", @",", ref rlID);
-                                        CrawlHelper.TrySubString(subStr, @"rl_name:", @"}", ref name);
+                                        CrawlHelper.TrySubString(subStr, @"rl_rid:", @",", out rlID);
+                                        CrawlHelper.TrySubString(subStr, @"rl_name:", @"}", out name);
 
                                         if (!string.IsNullOrEmpty(rlID) && !string.IsNullOrEmpty(name))
                                         {
@@ -907,7 +908,7 @@ namespace HouseClient
 
             string html = null;
             Thread.Sleep(10000);
-            this.PostHelper.UploadImages(formUrl, CurUrl, curPage, null, ref html);
+            this.PostHelper.UploadImages(formUrl, CurUrl, curPage, null, out html);
             if (!string.IsNullOrEmpty(html))
             {
                 if (html.Contains("发布信息的限制"))
