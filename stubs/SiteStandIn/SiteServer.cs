@@ -202,6 +202,8 @@ namespace SiteStandIn
         /// </summary>
         public Dictionary<string, byte[]> Images { get; } = new Dictionary<string, byte[]>();
 
+        public IEnumerable<Session> Sessions => sessions.Values;
+
         public void Start()
         {
             listener.Start();

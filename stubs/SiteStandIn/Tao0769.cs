@@ -97,7 +97,7 @@ namespace SiteStandIn
                 + (rent ? "<tr><td>租金：</td><td><input name=\"zujin\">" + Select("danwei", "元/月") + Select("fukuan", "押一付一", "押一付三", "押二付一", "押二付三") + "</td></tr>"
                     : "<tr><td>售价：</td><td><input name=\"shoujia\"><select name=\"danwei\"><option value=\"元/平米\">元/平米</option><option value=\"万元/套\">万元/套</option></select></td></tr>")
                 + "<tr><td>楼层：</td><td>第<input name=\"louceng\">层 共<input name=\"zonglouceng\">层</td></tr>"
-                + "<tr><td>面积：</td><td><input name=\"mianji\">平米" + (rent ? Select("leixing", "住宅", "公寓", "别墅") + fitmentAndOri : "") + "</td></tr>"
+                + "<tr><td>面积：</td><td><input name=\"mianji\">平米" + (rent ? Select("leixing", "普通住宅", "公寓", "别墅") + fitmentAndOri : "") + "</td></tr>"
                 + "<tr><td>建筑年代：</td><td><input name=\"niandai\">" + (rent ? "" : fitmentAndOri) + "</td></tr>"
                 + "<tr><td>房屋配置：</td><td>" + Checkboxes("peizhi", true, "床", "空调", "热水器", "宽带") + "</td></tr>"
                 + "<tr><td>内容：</td><td><textarea name=\"content\"></textarea></td></tr>"
