@@ -78,7 +78,10 @@ namespace HouseClient
         /// </summary>
         protected override void LoginProc()
         {
-            AnalyseCityCode();
+            if (!AnalyseCityCode())
+            {
+                return;
+            }
 
             if (string.IsNullOrEmpty(cityID))
             {
@@ -117,7 +120,7 @@ namespace HouseClient
             {
                 if (html.Contains("成功")
                     || PostHelper.Url == @"http://www.liebiao.com/"
-                    || PostHelper.Url != loginUrl)
+                    || (PostHelper.Url != loginUrl && PostHelper.Url != formUrl))
                 {
                     LoginCallback.Invoke(true, string.Empty);
                 }
@@ -151,7 +154,7 @@ namespace HouseClient
         /// <summary>
         /// 预发布请求
         /// </summary>
-        private void AnalyseCityCode()
+        private bool AnalyseCityCode()
         {
             PostHelper.SetCookie(new Cookie("root", "1", "/", ".liebiao.com"));
             string html = PostHelper.DownloadString(cityListUrl);
@@ -184,6 +187,7 @@ namespace HouseClient
                 else
                 {
                     DoNext();
+                    return false;
                 }
             }
             else//北京的发布URL可能自动跳转到http://beijing.liebiao.com/ 找到城市码
@@ -200,6 +204,7 @@ namespace HouseClient
                     }
                 }
             }
+            return true;
         }
 
         /// <summary>

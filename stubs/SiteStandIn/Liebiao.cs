@@ -108,7 +108,7 @@ namespace SiteStandIn
                 }
                 error = "<span class=\"validatorError\">用户名或密码错误</span>";
             }
-            call.Reply("<html><body>" + error + "<form action=\"login.php\" method=\"post\"><input name=\"account\">"
+            call.Reply("<html><body>" + error + "<form action=\"login.php?act=login\" method=\"post\"><input name=\"account\">"
                 + "<input type=\"password\" name=\"password\"><input type=\"submit\" value=\"登录\"></form></body></html>");
         }
 
