@@ -153,105 +153,105 @@ namespace HouseClient
                 {
                     if (text.Contains("所属区域："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("select");
-                        curPage.SetSelectByText(list1[0], CurrentHouseData.Wymc,1);
+                        List<HtmlElement> selects = tr.GetElementsByTagName("select");
+                        curPage.SetSelectByText(selects[0], CurrentHouseData.Wymc,1);
                         continue;
                     }
                     if (text.Contains("标题："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
                         // The title is passed through Filter1, has its spaces removed and is cut
                         // to 20 characters.
-                        curPage.SetFieldValue(list1[0], CrawlHelper.SubString(CrawlHelper.Filter1(CurrentHouseData.Title).Replace(" ",""), 20));
+                        curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(CrawlHelper.Filter1(CurrentHouseData.Title).Replace(" ",""), 20));
                         continue;
                     }
                     if (text.Contains("小区地址："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
-                        curPage.SetFieldValue(list1[0], CrawlHelper.SubString(CurrentHouseData.AreaName, 20));
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
+                        curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(CurrentHouseData.AreaName, 20));
                         continue;
                     }
                     if (text.Contains("户型："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
                         // Three inputs in order: rooms, halls and toilets.
-                        curPage.SetFieldValue(list1[0], CurrentHouseData.HouseType.RoomCount.ToString());
-                        curPage.SetFieldValue(list1[1], CurrentHouseData.HouseType.OfficeCount.ToString());
-                        curPage.SetFieldValue(list1[2], CurrentHouseData.HouseType.ToiletCount.ToString());
+                        curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseType.RoomCount.ToString());
+                        curPage.SetFieldValue(inputs[1], CurrentHouseData.HouseType.OfficeCount.ToString());
+                        curPage.SetFieldValue(inputs[2], CurrentHouseData.HouseType.ToiletCount.ToString());
                         
                         continue;
                     }
                     if (text.Contains("租金：") )
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
                         // The price is truncated to a whole number; for example, 1500.8 is sent as
                         // "1500". The payment option goes in the second select of this row, and
                         // the first is left as it is.
-                        curPage.SetFieldValue(list1[0], ((int)CurrentHouseData.Price).ToString());
-                        list1 = tr.GetElementsByTagName("select");
-                        curPage.SetSelectByText(list1[1], CurrentHouseData.RentData.Payment.ToUpperString(),1);
+                        curPage.SetFieldValue(inputs[0], ((int)CurrentHouseData.Price).ToString());
+                        List<HtmlElement> selects = tr.GetElementsByTagName("select");
+                        curPage.SetSelectByText(selects[1], CurrentHouseData.RentData.Payment.ToUpperString(),1);
                         continue;
                     }
                     if (text.Contains("售价："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
-                        curPage.SetFieldValue(list1[0], ((int)CurrentHouseData.Price).ToString());
-                        list1 = tr.GetElementsByTagName("select");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
+                        curPage.SetFieldValue(inputs[0], ((int)CurrentHouseData.Price).ToString());
+                        List<HtmlElement> selects = tr.GetElementsByTagName("select");
                         // The sale price unit is chosen by option value rather than by visible
                         // text.
-                        curPage.SetSelectByValue(list1[0], "万元/套",2);
+                        curPage.SetSelectByValue(selects[0], "万元/套",2);
                         continue;
                     }
                     if (text.Contains("楼层："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
-                        curPage.SetFieldValue(list1[0], CurrentHouseData.HouseFloor.ProFloor.ToString());
-                        curPage.SetFieldValue(list1[1], CurrentHouseData.HouseFloor.FloorNum.ToString());
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
+                        curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseFloor.ProFloor.ToString());
+                        curPage.SetFieldValue(inputs[1], CurrentHouseData.HouseFloor.FloorNum.ToString());
                         continue;
                     }
                     if (text.Contains("面积："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
 
                         // The area is truncated to a whole number. On the rent form, this row also
                         // holds the build-type, fitment and orientation selects; on the sale form,
                         // fitment and orientation sit in the build-year row below.
-                        curPage.SetFieldValue(list1[0], ((int)CurrentHouseData.BuildArea).ToString());
+                        curPage.SetFieldValue(inputs[0], ((int)CurrentHouseData.BuildArea).ToString());
 
                         if (CurrentHouseData.DataType == HouseDataType.Rent)
                         {
-                            list1 = tr.GetElementsByTagName("select");
-                            curPage.SetSelectByText(list1[0], CurrentHouseData.BuildType, 2);
-                            curPage.SetSelectByText(list1[1], CurrentHouseData.ShortFitmentType,1);
-                            curPage.SetSelectByText(list1[2], CurrentHouseData.HouseOri,1);
+                            List<HtmlElement> selects = tr.GetElementsByTagName("select");
+                            curPage.SetSelectByText(selects[0], CurrentHouseData.BuildType, 2);
+                            curPage.SetSelectByText(selects[1], CurrentHouseData.ShortFitmentType,1);
+                            curPage.SetSelectByText(selects[2], CurrentHouseData.HouseOri,1);
                         }
                         continue;
                     }
                     if (text.Contains("建筑年代："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
-                        curPage.SetFieldValue(list1[0], CurrentHouseData.HouseAge.ToString());
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
+                        curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseAge.ToString());
 
                         if (CurrentHouseData.DataType == HouseDataType.SecondHandHouse)
                         {
-                            list1 = tr.GetElementsByTagName("select");
-                            curPage.SetSelectByText(list1[0], CurrentHouseData.ShortFitmentType,1);
-                            curPage.SetSelectByText(list1[1], CurrentHouseData.HouseOri,1);
+                            List<HtmlElement> selects = tr.GetElementsByTagName("select");
+                            curPage.SetSelectByText(selects[0], CurrentHouseData.ShortFitmentType,1);
+                            curPage.SetSelectByText(selects[1], CurrentHouseData.HouseOri,1);
                         }
                         continue;
                     }
                     if (text.Contains("房屋配置："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
                         // Facility checkboxes are ticked by value rather than by label text.
-                        curPage.SelectedCheckboxByValues(list1[0], CurrentHouseData.RentData.HouseHave);
+                        curPage.SelectedCheckboxByValues(inputs[0], CurrentHouseData.RentData.HouseHave);
                         continue;
                     }
                     if (text.Contains("内容："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("textarea");
+                        List<HtmlElement> textareas = tr.GetElementsByTagName("textarea");
                         // The description is cut to 9000 characters.
-                        curPage.SetFieldValue(list1[0], CrawlHelper.SubString(CurrentHouseData.ContentText,9000));
+                        curPage.SetFieldValue(textareas[0], CrawlHelper.SubString(CurrentHouseData.ContentText,9000));
                     }
                 }
             }
@@ -387,29 +387,27 @@ namespace HouseClient
             flashParams["FormName"] = "addform";
             flashParams["act"] = "uploadfile";
             flashParams["Submit"] = "uploadpic";
-            string url1 = "http://user.tao0769.com/upfile_flash.asp";
+            string uploadUrl = loginBaseUrl + "upfile_flash.asp";
             // The image is posted as "file1" to the upload handler, with the form page as referer.
-            string body = base.UploadImage(img, flashParams, null, url1, CurUrl, "file1", "image/pjpeg");
+            string body = base.UploadImage(img, flashParams, null, uploadUrl, CurUrl, "file1", "image/pjpeg");
             if (!string.IsNullOrEmpty(body))
             {
+                try
                 {
-                    try
+                    string picName = null;
+                    // The stored file name is read from the first value='...' in the reply.
+                    CrawlHelper.TrySubString(body, "value='", "'", out picName);
+                    if (!string.IsNullOrEmpty(picName))
                     {
-                        string picName = null;
-                        // The stored file name is read from the first value='...' in the reply.
-                        CrawlHelper.TrySubString(body, "value='", "'", out picName);
-                        if (!string.IsNullOrEmpty(picName))
-                        {
-                            TextField tf = curPage.GetFieldByName(picNames[curPicCount]);
-                            tf.FieldValue = picName;
-                        }
+                        TextField tf = curPage.GetFieldByName(picNames[curPicCount]);
+                        tf.FieldValue = picName;
                     }
-                    catch (Exception e2)
-                    {
-                        // Any exception while storing the name is logged, and the chain carries
-                        // on.
-                        LogManager.Error("DongguanTaofw.UploadImage", e2);
-                    }
+                }
+                catch (Exception ex)
+                {
+                    // Any exception while storing the name is logged, and the chain carries
+                    // on.
+                    LogManager.Error(Tag + "UploadImage", ex);
                 }
             }
             // The counter advances even when the upload reply was empty, so a failed upload still
