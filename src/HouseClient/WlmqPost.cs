@@ -117,9 +117,9 @@ namespace HouseClient
         private string GetErrorMsg(string body, string tag)
         {
             string result = null;
-            HtmlDocument hd = HtmlDocument.Create(body);
+            HtmlDocument doc = HtmlDocument.Create(body);
 
-            foreach (HtmlElement div in hd.GetElementsByTagName("div"))
+            foreach (HtmlElement div in doc.GetElementsByTagName("div"))
             {
                 if (CrawlHelper.ContainsString(div.CssClass, "infobox"))
                 {
@@ -206,119 +206,119 @@ namespace HouseClient
                     // filled by at most one branch.
                     if (text.Contains("内容：") || text.Contains("备注："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("textarea");
-                        this.curPage.SetFieldValue(list1[0], CrawlHelper.SubString(CurrentHouseData.ContentText, 2000));
+                        List<HtmlElement> textareas = tr.GetElementsByTagName("textarea");
+                        this.curPage.SetFieldValue(textareas[0], CrawlHelper.SubString(CurrentHouseData.ContentText, 2000));
                         continue;
                     }
                     if (text.Contains("标题："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list1[0], CrawlHelper.SubString(CurrentHouseData.Title, 30));
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(CurrentHouseData.Title, 30));
                         continue;
                     }
                     // In this row the first input takes the estate name and the second takes the
                     // address, each cut to 30 characters.
                     if (text.Contains("小区名称："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list1[0], CrawlHelper.SubString(CurrentHouseData.AreaName, 30));
-                        this.curPage.SetFieldValue(list1[1], CrawlHelper.SubString(CurrentHouseData.Address, 30));
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(CurrentHouseData.AreaName, 30));
+                        this.curPage.SetFieldValue(inputs[1], CrawlHelper.SubString(CurrentHouseData.Address, 30));
                         continue;
                     }
                     // Three inputs in order: HouseAge, HouseFloor.ProFloor and
                     // HouseFloor.FloorNum.
                     if (text.Contains("建筑年代："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list1[0], CurrentHouseData.HouseAge.ToString());
-                        this.curPage.SetFieldValue(list1[1], CurrentHouseData.HouseFloor.ProFloor.ToString());
-                        this.curPage.SetFieldValue(list1[2], CurrentHouseData.HouseFloor.FloorNum.ToString());
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseAge.ToString());
+                        this.curPage.SetFieldValue(inputs[1], CurrentHouseData.HouseFloor.ProFloor.ToString());
+                        this.curPage.SetFieldValue(inputs[2], CurrentHouseData.HouseFloor.FloorNum.ToString());
                         continue;
                     }
                     // Area goes in the first input and price in the second, both written with the
                     // default number formatting.
                     if (text.Contains("面积："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
 
-                        this.curPage.SetFieldValue(list1[0], CurrentHouseData.BuildArea.ToString());
-                        this.curPage.SetFieldValue(list1[1], CurrentHouseData.Price.ToString());
+                        this.curPage.SetFieldValue(inputs[0], CurrentHouseData.BuildArea.ToString());
+                        this.curPage.SetFieldValue(inputs[1], CurrentHouseData.Price.ToString());
                         continue;
                     }
                     if (text.Contains("朝向："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list1[0], CurrentHouseData.HouseOri, 1);
+                        List<HtmlElement> selects = tr.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(selects[0], CurrentHouseData.HouseOri, 1);
                         // The second select is the layout, chosen from the label GetHouseType
                         // builds.
-                        this.curPage.SetSelectByText(list1[1], GetHouseType(), -1);
+                        this.curPage.SetSelectByText(selects[1], GetHouseType(), -1);
                         continue;
                     }
                     if (text.Contains("区域："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list1[0], CurrentHouseData.Wymc, 1);
+                        List<HtmlElement> selects = tr.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(selects[0], CurrentHouseData.Wymc, 1);
                         // Maps the short fitment word onto this site's option text: 毛 becomes 未, 中
                         // becomes 简 and 豪 becomes 精. Any other value passes through unchanged, so
                         // "精" stays "精".
-                        string _fitStr = CurrentHouseData.ShortGanjiFitmentType;
-                        switch (_fitStr)
+                        string fitment = CurrentHouseData.ShortGanjiFitmentType;
+                        switch (fitment)
                         {
                             case "毛":
-                                _fitStr = "未";
+                                fitment = "未";
                                 break;
                             case "中":
-                                _fitStr = "简";
+                                fitment = "简";
                                 break;
                             case "豪":
-                                _fitStr = "精";
+                                fitment = "精";
                                 break;
                         }
-                        this.curPage.SetSelectByText(list1[1], _fitStr, -1);
+                        this.curPage.SetSelectByText(selects[1], fitment, -1);
                         continue;
                     }
                     if (text.Contains("设施："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("input");
+                        List<HtmlElement> inputs = tr.GetElementsByTagName("input");
                         // Facility checkboxes are ticked by matching the text that follows each
                         // box against HouseHave.
-                        curPage.SelectedCheckboxByNextText(list1[0], CurrentHouseData.RentData.HouseHave);
+                        curPage.SelectedCheckboxByNextText(inputs[0], CurrentHouseData.RentData.HouseHave);
                         continue;
                     }
                     if (text.Contains("房屋结构："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list1[0], CurrentHouseData.Jzjg, 1);
-                        string _str = null;
+                        List<HtmlElement> selects = tr.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(selects[0], CurrentHouseData.Jzjg, 1);
+                        string structure = null;
                         // Height band from ProFloor: below 8 gives 多层, 8 to 12 gives 小高层, and 13
                         // or more gives 高层. For example, 10 gives 小高层. A villa replaces the band
                         // with its subtype name.
                         int floorCount = CurrentHouseData.HouseFloor.ProFloor;
                         if (floorCount < 8)
                         {
-                            _str = "多层";
+                            structure = "多层";
                         }
                         else if (floorCount < 13)
                         {
-                            _str = "小高层";
+                            structure = "小高层";
                         }
                         else
                         {
-                            _str = "高层";
+                            structure = "高层";
                         }
                         if (CurrentHouseData.SubType == HouseDataSubType.Villa)
                         {
-                            _str = CurrentHouseData.SubTypeName;
+                            structure = CurrentHouseData.SubTypeName;
                         }
-                        this.curPage.SetSelectByText(list1[1], _str, 1);
+                        this.curPage.SetSelectByText(selects[1], structure, 1);
                         continue;
                     }
                     if (text.Contains("联系方式："))
                     {
-                        List<HtmlElement> list1 = tr.GetElementsByTagName("textarea");
+                        List<HtmlElement> textareas = tr.GetElementsByTagName("textarea");
                         // The contact box gets two CRLF-separated lines, one with the display name
                         // and one with the mobile number.
-                        this.curPage.SetFieldValue(list1[0], "联系人：" + DisplayName + "\r\n电话：" + MobileNo);
+                        this.curPage.SetFieldValue(textareas[0], "联系人：" + DisplayName + "\r\n电话：" + MobileNo);
                     }
                 }
                 if (CurrentHouseData.AllImages.Count > 0)
