@@ -53,7 +53,7 @@ namespace HouseClient
 
         private readonly string uploadImgUrl = @"http://post.liebiao.com/cgi-bin/upload.php";//图片服务器地址
 
-        private readonly string ajaxValidteUrl = @"http://post.liebiao.com/cgi-bin/check_vcode.php?name={0}&clientid={1}&rand={2}&{3}={4}";
+        private readonly string ajaxValidateUrl = @"http://post.liebiao.com/cgi-bin/check_vcode.php?name={0}&clientid={1}&rand={2}&{3}={4}";
 
         private HtmlDocument curDoc = null;
         private HousePostWebPage curPage = null;//用于模拟发布数的WebPage,列表网的发布需要在上次返回的页面中进行修改及提交
@@ -167,13 +167,13 @@ namespace HouseClient
                     list = curDoc.GetElementsByTagName("a");
                         foreach (HtmlElement ele in list)
                         {
-                            string linkUrl = ele.Text;
-                            if (string.IsNullOrEmpty(linkUrl))
+                            string linkText = ele.Text;
+                            if (string.IsNullOrEmpty(linkText))
                             {
                                 continue;
                             }
 
-                            if (linkUrl == HouseGlobal.CurrentUser.City)
+                            if (linkText == HouseGlobal.CurrentUser.City)
                             {
 
                                 //onclick="selectArea('');"
@@ -232,7 +232,6 @@ namespace HouseClient
                     CurrentHouseData.DataType == HouseDataType.Rent
                     ? HouseAreaCode
                     : ShopHouseAreaCode;
-                ;
             }
 
             CurUrl = string.Format(houseUrl, cityID, houseCode);
@@ -320,8 +319,7 @@ namespace HouseClient
                                         {
                                             fieldName = ParseJsValue(fieldName);
                                             value = ParseJsValue(value);
-                                            TextField textFiled = new TextField(fieldName, value);
-                                            curPage.AddField(textFiled);
+                                            curPage.AddField(new TextField(fieldName, value));
                                         }
 
                                         break;
@@ -372,7 +370,7 @@ namespace HouseClient
                         //上传图片
                         UploadImage(0, imgFileNameList);
 
-                        //填充表法
+                        //填充表单
                         FillForm(imgFileNameList);
                     }
                     else
@@ -429,41 +427,39 @@ namespace HouseClient
         {
             foreach (string fileName in fileNameList)
             {
-                TextField field = new TextField("bimage[]", fileName);
-                curPage.AddField(field);
+                curPage.AddField(new TextField("bimage[]", fileName));
             }
 
             foreach (string trText in trList)
             {
                 HtmlDocument doc = HtmlDocument.Create(trText);
-                string ft;
-                ft = doc.Text;
+                string rowText = doc.Text;
                 List<HtmlElement> list = doc.GetElementsByTagName("tr");
                 if (list.Count > 0 && CrawlHelper.ContainsString(list[0].CssClass, "hc"))
                 {
                     continue;
                 }
 
-                if (!string.IsNullOrEmpty(ft))
+                if (!string.IsNullOrEmpty(rowText))
                 {
-                    if (ft.Contains(@"租赁方式："))
+                    if (rowText.Contains(@"租赁方式："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
-                        TextField textFiled = curPage.GetFieldByName(field.FieldName);
+                        TextField rentTypeField = curPage.GetFieldByName(field.FieldName);
 
-                        curPage.SelectedRadioByValue(textFiled.Ele, CurrentHouseData.RentData.RentType == RentType.WholeRent ? @"1" : @"2");
+                        curPage.SelectedRadioByValue(rentTypeField.Ele, CurrentHouseData.RentData.RentType == RentType.WholeRent ? @"1" : @"2");
                         continue;
                     }
-                    else if (ft.Contains(@"供求："))
+                    else if (rowText.Contains(@"供求："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
-                        TextField area = curPage.GetFieldByName(field.FieldName);
+                        TextField supplyField = curPage.GetFieldByName(field.FieldName);
 
-                        curPage.SelectedRadioByValue(area.Ele, "1");
+                        curPage.SelectedRadioByValue(supplyField.Ele, "1");
                     }
-                    else if (ft.Contains(@"信息类别：") || ft.Contains(@"租售："))
+                    else if (rowText.Contains(@"信息类别：") || rowText.Contains(@"租售："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
@@ -471,7 +467,7 @@ namespace HouseClient
 
                         curPage.SelectRadioByNextText(typeField.Ele, CurrentHouseData.DataType == HouseDataType.SecondHandHouse ? @"出售" : "出租", 0);
                     }
-                    else if (ft.Contains(@"信息来源："))
+                    else if (rowText.Contains(@"信息来源："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
@@ -479,31 +475,31 @@ namespace HouseClient
 
                         curPage.SelectedRadioByValue(resField.Ele, "1");
                     }
-                    else if (ft.Contains(@"房型："))
+                    else if (rowText.Contains(@"房型："))
                     {
                         list = doc.GetElementsByTagName("select");
                         TextField field;
 
                         field = TextField.Create(list[0]);
-                        TextField roomField = curPage.GetFieldByName(field.FieldName);
+                        TextField buildTypeField = curPage.GetFieldByName(field.FieldName);
 
                         field = TextField.Create(list[1]);
-                        TextField officeField = curPage.GetFieldByName(field.FieldName);
+                        TextField roomField = curPage.GetFieldByName(field.FieldName);
                         field = TextField.Create(list[2]);
-                        TextField toiletField = curPage.GetFieldByName(field.FieldName);
+                        TextField officeField = curPage.GetFieldByName(field.FieldName);
                         field = TextField.Create(list[3]);
-                        TextField flloorField = curPage.GetFieldByName(field.FieldName);
+                        TextField toiletField = curPage.GetFieldByName(field.FieldName);
                         field = TextField.Create(list[4]);
                         TextField fitmentField = curPage.GetFieldByName(field.FieldName);
 
-                        curPage.SetSelectByText(roomField.Ele, CurrentHouseData.BuildType, 0);
-                        curPage.SetSelectByValue(officeField.Ele, CurrentHouseData.HouseType.RoomCount.ToString(), 0);
-                        curPage.SetSelectByValue(toiletField.Ele, CurrentHouseData.HouseType.OfficeCount.ToString(), 0);
-                        curPage.SetSelectByValue(flloorField.Ele, CurrentHouseData.HouseType.ToiletCount.ToString(), 0);
+                        curPage.SetSelectByText(buildTypeField.Ele, CurrentHouseData.BuildType, 0);
+                        curPage.SetSelectByValue(roomField.Ele, CurrentHouseData.HouseType.RoomCount.ToString(), 0);
+                        curPage.SetSelectByValue(officeField.Ele, CurrentHouseData.HouseType.OfficeCount.ToString(), 0);
+                        curPage.SetSelectByValue(toiletField.Ele, CurrentHouseData.HouseType.ToiletCount.ToString(), 0);
                         curPage.SetSelectByText(fitmentField.Ele, CurrentHouseData.ShortFitmentType, 3);
                         continue;
                     }
-                    else if (ft.Contains(@"厅室："))
+                    else if (rowText.Contains(@"厅室："))
                     {
                         list = doc.GetElementsByTagName("select");
                         TextField field;
@@ -524,7 +520,7 @@ namespace HouseClient
                         curPage.SetSelectByText(fitmentField.Ele, CurrentHouseData.ShortFitmentType, 1);
                         continue;
                     }
-                    else if (ft.Contains(@"小区："))
+                    else if (rowText.Contains(@"小区："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field;
@@ -538,14 +534,14 @@ namespace HouseClient
                         TextField tempValueField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(tempValueField.Ele, CurrentHouseData.AreaName);
                     }
-                    else if (ft.Contains(@"面积："))
+                    else if (rowText.Contains(@"面积："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
                         TextField areaField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(areaField.Ele, CurrentHouseData.BuildArea.ToString());
                     }
-                    else if (ft.Contains(@"楼层："))
+                    else if (rowText.Contains(@"楼层："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
@@ -555,8 +551,8 @@ namespace HouseClient
                         floorField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(floorField.Ele, CurrentHouseData.HouseFloor.FloorNum.ToString());
                     }
-                    else if (ft.Contains(@"租金：") || ft.Contains(@"售价：")
-                        || ft.Contains(@"价格：") || ft.Contains(@"转让费："))
+                    else if (rowText.Contains(@"租金：") || rowText.Contains(@"售价：")
+                        || rowText.Contains(@"价格：") || rowText.Contains(@"转让费："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
@@ -582,38 +578,38 @@ namespace HouseClient
 
                         continue;
                     }
-                    else if (ft.Contains(@"押金方式："))
+                    else if (rowText.Contains(@"押金方式："))
                     {
                         list = doc.GetElementsByTagName("select");
                         TextField field = TextField.Create(list[0]);
                         TextField seasonSelect = curPage.GetFieldByName(field.FieldName);
                         curPage.SetSelectByText(seasonSelect.Ele, CurrentHouseData.RentData.Payment.To58String(), 6);
                     }
-                    else if (ft.Contains(@"出租间介绍："))
+                    else if (rowText.Contains(@"出租间介绍："))
                     {
                         list = doc.GetElementsByTagName("select");
                         TextField field;
 
                         field = TextField.Create(list[0]);
-                        TextField areaField = curPage.GetFieldByName(field.FieldName);
+                        TextField roomField = curPage.GetFieldByName(field.FieldName);
                         field = TextField.Create(list[1]);
-                        TextField yardField = curPage.GetFieldByName(field.FieldName);
+                        TextField orientationField = curPage.GetFieldByName(field.FieldName);
                         field = TextField.Create(list[2]);
-                        TextField kitchenField = curPage.GetFieldByName(field.FieldName);
+                        TextField restrictField = curPage.GetFieldByName(field.FieldName);
 
-                        curPage.SetSelectByText(areaField.Ele, CurrentHouseData.RentData.Room, 0);
-                        curPage.SetSelectByText(yardField.Ele, CurrentHouseData.RentData.Orientation, 1);
-                        curPage.SetSelectByText(kitchenField.Ele, CurrentHouseData.RentData.Restrict, 0);
+                        curPage.SetSelectByText(roomField.Ele, CurrentHouseData.RentData.Room, 0);
+                        curPage.SetSelectByText(orientationField.Ele, CurrentHouseData.RentData.Orientation, 1);
+                        curPage.SetSelectByText(restrictField.Ele, CurrentHouseData.RentData.Restrict, 0);
                     }
-                    else if (ft.Contains(@"房屋配置："))
+                    else if (rowText.Contains(@"房屋配置："))
                     {
                         list = doc.GetElementsByTagName("input");
 
                         TextField field = TextField.Create(list[1]);
-                        TextField houseTypeTextField = curPage.GetFieldByName(field.FieldName);
-                        curPage.SelectedCheckboxByParentText(houseTypeTextField.Ele, CurrentHouseData.RentData.HouseHave);
+                        TextField houseHaveField = curPage.GetFieldByName(field.FieldName);
+                        curPage.SelectedCheckboxByParentText(houseHaveField.Ele, CurrentHouseData.RentData.HouseHave);
                     }
-                    else if (ft.Contains(@"标题："))
+                    else if (rowText.Contains(@"标题："))
                     {
                         string titleHtml = CurrentHouseData.Title;
                         for (int i = 7 - titleHtml.Length; i > 0; i -= 2)
@@ -627,7 +623,7 @@ namespace HouseClient
                         TextField titleField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(titleField.Ele, titleHtml);
                     }
-                    else if (ft.Contains(@"地址："))
+                    else if (rowText.Contains(@"地址："))
                     {
                         list = doc.GetElementsByTagName("select");
 
@@ -738,51 +734,51 @@ namespace HouseClient
                         if (address.Length >= 30) address = address.Substring(0, 28);
                         List<HtmlElement> inputList = doc.GetElementsByTagName("input");
                         field = TextField.Create(inputList[0]);
-                        TextField adressField = curPage.GetFieldByName(field.FieldName);
-                        curPage.SetFieldValue(adressField.Ele, address);
+                        TextField addressField = curPage.GetFieldByName(field.FieldName);
+                        curPage.SetFieldValue(addressField.Ele, address);
 
                     }
-                    else if (ft.Contains(@"内容："))
+                    else if (rowText.Contains(@"内容："))
                     {
-                        string html = CurrentHouseData.ContentText;
-                        for (int i = 11 - html.Length; i > 0; i -= 2)
+                        string content = CurrentHouseData.ContentText;
+                        for (int i = 11 - content.Length; i > 0; i -= 2)
                         {
-                            html += "__";
+                            content += "__";
                         }
                         list = doc.GetElementsByTagName("textarea");
                         TextField field = TextField.Create(list[list.Count - 1]);
                         TextField textareaField = curPage.GetFieldByName(field.FieldName);
-                        curPage.SetFieldValue(textareaField.Ele, html);
+                        curPage.SetFieldValue(textareaField.Ele, content);
                     }
-                    else if (ft.Contains(@"联系电话："))
+                    else if (rowText.Contains(@"联系电话："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[list.Count - 1]);
                         TextField telField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(telField.Ele, this.MobileNo);
                     }
-                    else if (ft.Contains(@"年代："))
+                    else if (rowText.Contains(@"年代："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[list.Count - 1]);
                         TextField yearField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(yearField.Ele, CurrentHouseData.HouseAge.ToString());
                     }
-                    else if (ft.Contains(@"联系人："))
+                    else if (rowText.Contains(@"联系人："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[list.Count - 1]);
                         TextField nameField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(nameField.Ele, HouseGlobal.CurrentUser.DisplayName);
                     }
-                    else if (ft.Contains(@"所在小区："))
+                    else if (rowText.Contains(@"所在小区："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[list.Count - 1]);
                         TextField areaField = curPage.GetFieldByName(field.FieldName);
                         curPage.SetFieldValue(areaField.Ele, CurrentHouseData.AreaName);
                     }
-                    else if (ft.Contains(@"Email："))
+                    else if (rowText.Contains(@"Email："))
                     {
                         list = doc.GetElementsByTagName("input");
                         TextField field = TextField.Create(list[0]);
@@ -792,7 +788,7 @@ namespace HouseClient
                             curPage.SetFieldValue(emailField.Ele, HouseGlobal.CurrentUser.Email);
                         }
                     }
-                    else if (ft.Contains(@"验证码"))
+                    else if (rowText.Contains(@"验证码"))
                     {
                         list = doc.GetElementsByTagName("input");
                         imgValidateElementID = list[0].GetAttributeString("id", string.Empty);
@@ -957,19 +953,19 @@ namespace HouseClient
                 addHeader["User-Agent"] = "Shockwave Flash";
 
                 //上传图片
-                string urlSoure = UploadImage(item, partField, addHeader, uploadImgUrl, CurUrl, "lbImgData", "application/octet-stream");
+                string imageUrl = UploadImage(item, partField, addHeader, uploadImgUrl, CurUrl, "lbImgData", "application/octet-stream");
 
-                //医图片链接中获取图片的文件名
-                if (!string.IsNullOrEmpty(urlSoure))
+                //从图片链接中获取图片的文件名
+                if (!string.IsNullOrEmpty(imageUrl))
                 {
-                    int index = urlSoure.LastIndexOf('/');
+                    int index = imageUrl.LastIndexOf('/');
                     if (index > 0)
                     {
-                        string imgName = urlSoure.Substring(index + 1, urlSoure.Length - 1 - index);//图片名，形式如2010/269/20100926-143000-7079.jpg
+                        string imgName = imageUrl.Substring(index + 1, imageUrl.Length - 1 - index);//图片名，形式如2010/269/20100926-143000-7079.jpg
                         imgFileNameList.Add(imgName);
                     }
                 }
-                //出事图片索引+1，并且递归调用
+                //图片索引+1，并且递归调用
                 UploadImage(picIndex + 1, imgFileNameList);
             }
         }
@@ -986,7 +982,7 @@ namespace HouseClient
                 return;
             }
 
-            string ajaxValidURL = string.Format(ajaxValidteUrl, imgValidateElementID, imgValidateElementID,
+            string ajaxValidURL = string.Format(ajaxValidateUrl, imgValidateElementID, imgValidateElementID,
                 _ran.Next(), imgValidateElementID, imageCode);
 
             string html = PostHelper.DownloadString(ajaxValidURL, CurUrl);
